@@ -1,0 +1,13 @@
+namespace SensorPompage
+{
+    /// <summary>
+    /// DataCount is not tied to the lengths of the arrays.
+    /// </summary>
+    public class RListData
+    {
+        public int DataCount;
+        public byte[] DataArr;
+        public byte[] DataArr2;
+        public byte[] OutBuf;
+    }
+}
