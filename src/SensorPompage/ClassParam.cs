@@ -12,6 +12,10 @@ namespace SensorPompage
         PECurrPage,
         PEVersion
     }
+    public enum Param
+    {
+        COMPortParity
+    }
     public static class ClassParam
     {
         public static string ComPort;    //Порт
@@ -23,7 +27,7 @@ namespace SensorPompage
         public static int Period;       //информации за последний указать час (минуты)
         public static int BLog;         //Логи выводить = 1;
         /// <summary>
-        /// Receive timeout; 500 is the intended default, but nothing here assigns it.
+        /// Receive timeout; the main window's timeout field sets it, 500 by default.
         /// </summary>
         public static int cTimeOut;     //время по умолчанию при приеме данных в потоке по запросу | по умолчанию 500
 

@@ -448,7 +448,9 @@ namespace SensorPompage
         }
         public override void PurgeIn()
         {
-            CComPort.ReadExisting();
+            // Mono's ReadExisting waits for a byte and times out when the buffer is empty
+            if (CComPort.BytesToRead > 0)
+                CComPort.ReadExisting();
         }
     }
 

@@ -9,5 +9,6 @@ namespace SensorPompage
         public byte[] DataArr;
         public byte[] DataArr2;
         public byte[] OutBuf;
+        public int bStopProc;   //1 останавливает цикл считывания
     }
 }

@@ -15,10 +15,13 @@ namespace Modbus.Serial
         
         private const string NewLine = "\r\n";
         private SerialPort _serialPort;
-        private MainForm mainForm = new MainForm();
+        private MainForm mainForm = (MainForm)Application.OpenForms["MainForm"] ?? new MainForm();
         public SerialPortAdapter(SerialPort serialPort)
         {
             _serialPort = serialPort;
+            // Each new connection counts its timeouts anew; a count left from a stopped one
+            // would hold back its writes and reads.
+            timeOutExceprionCount = 0;
             _serialPort.NewLine = NewLine;
             // These are 30 ms timeouts, so a silent device is counted quickly.
             _serialPort.WriteTimeout = 30;
