@@ -78,9 +78,10 @@ namespace SensorPompage.Tests
         public static string CloseMessage(string caption, int seconds = 30)
         {
             Form box = null;
-            Until(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == caption)) != null, seconds, "no message " + caption);
+            Until(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == caption && f.Visible)) != null, seconds, "no message " + caption);
             string text = (string)box.Invoke((Func<string>)(() => string.Join(" ", box.Controls.Cast<Control>().Select(c => c.Text)) + MessageText(box)));
             box.Invoke((MethodInvoker)box.Close);
+            Until(() => !Application.OpenForms.Cast<Form>().Contains(box), 10, "the message stayed open");
             return text;
         }
 

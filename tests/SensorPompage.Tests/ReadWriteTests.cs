@@ -1,4 +1,5 @@
 using System;
+using System.Windows.Forms;
 using Xunit;
 
 namespace SensorPompage.Tests
@@ -56,16 +57,13 @@ namespace SensorPompage.Tests
             {
                 window.Do(f => { f.ConnTypeBox.SelectedIndex = 1; f.IPPortText.Text = sensor.Port.ToString(); f.CoefText.Text = "5 6"; });
 
-                window.Later(f => f.WriteButton.PerformClick());
-                Window.Until(() => OpenAvtorization() != null, 30, "no password window");
-                var avtorization = OpenAvtorization();
-                avtorization.BeginInvoke((Action)(() => { avtorization.Controls["PasswordText"].Text = "wrong"; ((System.Windows.Forms.Button)avtorization.Controls["OKButton"]).PerformClick(); }));
+                var avtorization = AskPassword(window);
+                avtorization.BeginInvoke((Action)(() => { avtorization.Controls["PasswordText"].Text = "wrong"; ((Button)avtorization.Controls["OKButton"]).PerformClick(); }));
                 Assert.Contains("неверно", Window.CloseMessage("Сообщение программы"));
+                Window.Until(() => OpenAvtorization() == null, 10, "the password window stayed open");
 
-                window.Later(f => f.WriteButton.PerformClick());
-                Window.Until(() => OpenAvtorization() != null, 30, "no password window");
-                avtorization = OpenAvtorization();
-                avtorization.BeginInvoke((Action)(() => ((System.Windows.Forms.Button)avtorization.Controls["CancelButton"]).PerformClick()));
+                avtorization = AskPassword(window);
+                avtorization.BeginInvoke((Action)(() => ((Button)avtorization.Controls["CancelButton"]).PerformClick()));
                 Window.Until(() => OpenAvtorization() == null, 10, "the password window stayed open");
                 Assert.Equal(new ushort[] { 100, 101 }, sensor.Read(0, 2));
 
@@ -95,7 +93,14 @@ namespace SensorPompage.Tests
             }
         }
 
-        static System.Windows.Forms.Form OpenAvtorization() =>
-            System.Windows.Forms.Application.OpenForms["Avtorization"];
+        static Form OpenAvtorization() => Application.OpenForms["Avtorization"];
+
+        static Form AskPassword(Window window)
+        {
+            window.Later(f => f.WriteButton.PerformClick());
+            Form avtorization = null;
+            Window.Until(() => (avtorization = OpenAvtorization()) != null && avtorization.Visible, 30, "no password window");
+            return avtorization;
+        }
     }
 }
