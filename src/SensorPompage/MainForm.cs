@@ -80,6 +80,7 @@ namespace SensorPompage
             ushort first = ushort.Parse(FirstRegText.Text);
             ushort count = ushort.Parse(RegCountText.Text);
             bStart = 0;
+            // Новый cData: поток прежнего пуска видит у своего bStopProc = 1 и завершается
             cData = new RListData();
             RListData data = cData;
             StartButton.Enabled = false;
@@ -105,7 +106,7 @@ namespace SensorPompage
                     values = com != null ? com.ModbusConnection(address, first, count) : ReadRegisters(protocol, address, first, count);
 
                 string line = values == null ? "Ошибка обмена." : DateTime.Now.ToLongTimeString() + "  " + string.Join(" ", values);
-                BeginInvoke((MethodInvoker)(() => ValuesList.Items.Add(line)));
+                BeginInvoke((MethodInvoker)(() => ValuesList.TopIndex = ValuesList.Items.Add(line)));
                 Thread.Sleep(1000);
             }
         }
@@ -166,8 +167,27 @@ namespace SensorPompage
             StopProgram();
         }
 
+        // Коэффициенты из поля: числа от 0 до 65535 через пробел; null, если их нет
+        private ushort[] Coefficients()
+        {
+            try
+            {
+                ushort[] values = Array.ConvertAll(CoefText.Text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries), ushort.Parse);
+                if (values.Length > 0)
+                    return values;
+            }
+            catch (Exception)
+            {
+            }
+            MessageBox.Show("Введите коэффициенты: числа от 0 до 65535 через пробел.", "Сообщение программы",
+                MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return null;
+        }
+
         private void WriteButton_Click(object sender, EventArgs e)
         {
+            if (Coefficients() == null)
+                return;
             using (Avtorization avtorization = new Avtorization())
             {
                 avtorization.ShowDialog(this);
@@ -179,21 +199,9 @@ namespace SensorPompage
         // Записывает коэффициенты с первого регистра функцией 0x10
         public void WriteCoefficients()
         {
-            ushort[] values;
-            try
-            {
-                values = Array.ConvertAll(CoefText.Text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries), ushort.Parse);
-            }
-            catch (Exception)
-            {
-                values = new ushort[0];
-            }
-            if (values.Length == 0)
-            {
-                MessageBox.Show("Введите коэффициенты: числа от 0 до 65535 через пробел.", "Сообщение программы",
-                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            ushort[] values = Coefficients();
+            if (values == null)
                 return;
-            }
 
             int res;
             lock (ConnectionDevice.LockModList)

@@ -68,8 +68,9 @@ namespace SensorPompage.Tests
                 Assert.Equal(new ushort[] { 100, 101 }, sensor.Read(0, 2));
 
                 window.Do(f => f.CoefText.Text = " ");
-                window.Later(f => f.WriteCoefficients());
+                window.Later(f => f.WriteButton.PerformClick());
                 Assert.Contains("Введите коэффициенты", Window.CloseMessage("Сообщение программы"));
+                Assert.Null(OpenAvtorization());
 
                 window.Do(f => f.CoefText.Text = "5 6");
                 window.Later(f => f.WriteCoefficients());
