@@ -125,6 +125,7 @@ namespace SensorPompage.Tests
         public string Serial()
         {
             string tty = "/tmp/sensor" + Port;
+            File.Delete(tty); // a link left by an earlier run may point at another pty
             bridge = Run("socat", "pty,raw,echo=0,link=" + tty + " tcp:127.0.0.1:" + Port);
             Window.Until(() => File.Exists(tty), 10, "socat made no pty");
             return tty;
