@@ -271,7 +271,7 @@ namespace SensorPompage
                 }
                 catch (ArgumentNullException error)
                 {
-                    PompageLogger.log.Write(LogEventLevel.Error, error.HelpLink, error.Message, DateTime.Now);
+                    PompageLogger.log.Write(LogEventLevel.Error, error.Message, error.HelpLink, DateTime.Now);
                 }
             }
 
@@ -279,6 +279,7 @@ namespace SensorPompage
             PortName = cConnParam.ComPort;
             CComPort.PortName = cConnParam.ComPort;
             CComPort.BaudRate = cConnParam.BaudRate;
+            CComPort.DataBits = cConnParam.DataBits;
             CComPort.StopBits = cConnParam.cStopBits;
             CComPort.Parity = cConnParam.cParity;
             CComPort.ReadTimeout = ClassParam.cTimeOut;
@@ -358,17 +359,12 @@ namespace SensorPompage
 
         public void ModbusC()
         {
-            using (CComPort)
-            {
-                SerialPortAdapter serialPort = new SerialPortAdapter(CComPort);
-                master = ModbusSerialMaster.CreateRtu(serialPort);
-            }
+            SerialPortAdapter serialPort = new SerialPortAdapter(CComPort);
+            master = ModbusSerialMaster.CreateRtu(serialPort);
         }
 
         /// <summary>
-        /// On a timeout or any other failure this returns a one-element array instead of throwing.
-        /// Only timeouts are logged. When numberOfPoints is 1, a caller cannot tell a failed read
-        /// from a value of 0 by length.
+        /// On a timeout or any other failure this logs it and returns null instead of throwing.
         /// </summary>
         public ushort[] ModbusConnection(byte slaveId, ushort startAddress, ushort numberOfPoints)
         {
@@ -381,11 +377,12 @@ namespace SensorPompage
             catch (TimeoutException te)
             {
                 PompageLogger.log.Write(LogEventLevel.Warning, te.Message, DateTime.Now);
-                return new ushort[1];
+                return null;
             }
-            catch 
+            catch (Exception e)
             {
-                return new ushort[1];
+                PompageLogger.log.Write(LogEventLevel.Error, e.Message, DateTime.Now);
+                return null;
             }
             
         }
@@ -483,6 +480,8 @@ namespace SensorPompage
 
                 fSetStatus("подключение");
 
+                if (MyClient != null)
+                    MyClient.Close();
                 MyClient = new TcpClient();
 
                 try
@@ -491,6 +490,7 @@ namespace SensorPompage
                 }
                 catch
                 {
+                    MyClient.Close();
                     PompageLogger.log.Write(LogEventLevel.Information, "Подключение не успешно| ConnectionDevice.OpenDevice()", DateTime.Now);
                     if (CLog != null)
                         CLog.WriteLogByCan(cConnParam.sConnPrivate(), "Подключение не успешно");
@@ -716,8 +716,8 @@ namespace SensorPompage
         }
 
         /// <summary>
-        /// When endPos passes the last slot, writing restarts at index 0 and count drops to 0. Any
-        /// unread bytes are discarded rather than overwriting the buffer in a ring.
+        /// When endPos passes the last slot, writing and reading restart at index 0 and count drops
+        /// to 0. Any unread bytes are discarded rather than overwriting the buffer in a ring.
         /// </summary>
         public void Add(byte to_add)
         {
@@ -725,6 +725,7 @@ namespace SensorPompage
             if (endPos > Max - 1)
             {
                 endPos = 0;
+                pos = 0;
                 count = 0;
             }
             buffer[endPos] = to_add;

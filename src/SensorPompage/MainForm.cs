@@ -58,6 +58,7 @@ namespace SensorPompage
             param.ProtType = (ProtocolType)ProtocolBox.SelectedIndex;
             param.ComPort = ClassParam.ComPort;
             param.BaudRate = ClassParam.BaudRate;
+            param.DataBits = 8;
             param.cParity = ClassParam.Parity;
             param.cStopBits = ClassParam.stopBits;
             param.IPAddr = IPAddrText.Text;

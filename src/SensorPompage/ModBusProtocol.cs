@@ -47,7 +47,7 @@ namespace SensorPompage
          {
              // Any failure, including timeout and CRC mismatch from GetResp, ends here: the device
              // is closed and -1 returned.
-             PompageLogger.log.Write(LogEventLevel.Error, e.HelpLink, e.Message, DateTime.Now);
+             PompageLogger.log.Write(LogEventLevel.Error, e.Message, e.HelpLink, DateTime.Now);
              CDevice.CloseDevice();
 
              if (CDevice.CLog != null)
@@ -125,12 +125,11 @@ namespace SensorPompage
                     oldcrc = FCrcModbus(b4, oldcrc);
                     pReq.AddRes(new byte[] {b4});
 
-                    // These data bytes go into the CRC but are not stored, so Response holds only
-                    // address, function and count for this code.
                     for (j = 1; j <= b4; j++)
                     {
                         b5 = GetByte();
                         oldcrc = FCrcModbus(b5, oldcrc);
+                        pReq.AddRes(new byte[] { b5 });
                     }
              break;
                
@@ -141,8 +140,7 @@ namespace SensorPompage
                 oldcrc = FCrcModbus(b4, oldcrc);
                 pReq.AddRes(new byte[] {b4});
 
-                // Bytes are read in pairs, so an odd byte count leaves one data byte unread and it
-                // is then taken as part of the CRC.
+                // Bytes are read in pairs; an odd byte count, as coil status gives, has one more.
                 for (j = 1; j <= b4 / 2; j++)
                 {
                     b5 = GetByte();
@@ -160,6 +158,12 @@ namespace SensorPompage
                         pReq.AddRes(new byte[] { b5 });
                         pReq.AddRes(new byte[] { b6 });
                     }
+                }
+                if (b4 % 2 == 1)
+                {
+                    b5 = GetByte();
+                    oldcrc = FCrcModbus(b5, oldcrc);
+                    pReq.AddRes(new byte[] { b5 });
                 }
 
                

@@ -36,9 +36,7 @@ namespace SensorPompage
     
     public void InitResp()
     {
-      // Clears indexes 0 to 254 only; the last byte keeps its old value, though CountResp is
-      // reset.
-      Array.Clear(Response, 0, 255);   
+      Array.Clear(Response, 0, Response.Length);   
       CountResp = 0;
     }
     
@@ -90,6 +88,7 @@ namespace SensorPompage
       lRes.Response = (byte[])Response.Clone();
       lRes.CountReq = CountReq;
       lRes.CountResp = CountResp;
+      lRes.ReqType = ReqType;
       return lRes;
     }
     
@@ -117,8 +116,8 @@ namespace SensorPompage
     {
         int i;
         int index = 0;
-        // Zero bytes are skipped, and more than 20 non-zero bytes overflow this buffer.
-        byte[] resbuff = new byte[20];
+        // Zero bytes are skipped.
+        byte[] resbuff = new byte[pCount];
         for (i = pIndex; i < pIndex + pCount; i++)
         {
             if (pBuff[i] != 0x00)
@@ -158,10 +157,10 @@ namespace SensorPompage
     public static UInt32 BytesToLong(byte[] pReq, int CurPos)
     {
         // Word-swapped order: bytes 2,3,0,1 of the input, e.g. 01 02 03 04 gives 0x03040102.
-        byte[] mass = new byte[4] { 0x00, 0x00, 0x00, pReq[CurPos + 1] };
-        mass[2] = pReq[CurPos + 0];
-        mass[1] = pReq[CurPos + 3];
-        mass[0] = pReq[CurPos + 2];
+        byte[] mass = new byte[4] { 0x00, 0x00, 0x00, pReq[CurPos + 2] };
+        mass[2] = pReq[CurPos + 3];
+        mass[1] = pReq[CurPos + 0];
+        mass[0] = pReq[CurPos + 1];
 
         return BitConverter.ToUInt32(mass, 0);
     }

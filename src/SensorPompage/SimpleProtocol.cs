@@ -52,8 +52,8 @@ namespace SensorPompage
 
     private byte GetByte()
     {
-      // Gives up after 20 polls of 5 units each per byte.
-      for (int i = 0; i < 20; i++)
+      // Gives up after TimeByte polls of 5 units each per byte.
+      for (int i = 0; i < TimeByte; i++)
       {
           if (CDevice.InQueueCount() > 0) {
               return CDevice.ReadByte();

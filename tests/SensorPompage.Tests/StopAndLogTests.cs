@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
+using Modbus.Device;
+using Modbus.Serial;
 using Xunit;
 
 namespace SensorPompage.Tests
@@ -20,6 +23,20 @@ namespace SensorPompage.Tests
 
                 window.Do(f => { f.AddressText.Text = "2"; f.StartButton.PerformClick(); });
                 window.WaitLine(l => l.EndsWith("  100 101 102 103 104 105 106 107"));
+            }
+        }
+
+        [Fact]
+        public void SerialTimeoutsCountOnlyWhileTheyFollowEachOther()
+        {
+            using (var sensor = new Sensor())
+            using (var port = new SerialPort(sensor.Serial()))
+            {
+                var adapter = new SerialPortAdapter(port);
+                adapter.DiscardInBuffer();
+                Assert.Equal(-1, adapter.Read(new byte[1], 0, 1));
+                Assert.Equal(new ushort[] { 100 }, ModbusSerialMaster.CreateRtu(adapter).ReadHoldingRegisters(1, 0, 1));
+                Assert.Equal(0, SerialPortAdapter.timeOutExceprionCount);
             }
         }
 
@@ -73,6 +90,18 @@ namespace SensorPompage.Tests
             using (var window = new Window())
             {
                 window.Start(0, sensor.Serial(), 0, protocol: 1);
+                ErrorsGoOnUntilStop(window);
+            }
+        }
+
+        [Fact]
+        public void ExceptionReplyOverSerialGivesAnExchangeError()
+        {
+            using (var sensor = new Sensor())
+            using (var window = new Window())
+            {
+                window.Do(f => f.FirstRegText.Text = "60");
+                window.Start(0, sensor.Serial(), 0);
                 ErrorsGoOnUntilStop(window);
             }
         }

@@ -76,6 +76,7 @@ namespace Modbus.Serial
                 try
                 {
                     bytesRead = _serialPort.Read(buffer, offset, count);
+                    timeOutExceprionCount = 0;
                 }
                 catch (TimeoutException e)
                 {
@@ -85,7 +86,7 @@ namespace Modbus.Serial
                     timeOutExceprionCount++;
                     gopStop = timeOutExceprionCount;
                     
-                    // The stop runs once, on the sixth consecutive-count timeout. Reads still
+                    // The stop runs once, on the sixth consecutive timeout. Reads still
                     // proceed while gopStop is at most 6.
                     if (timeOutExceprionCount == timeOutExceptionsQuantityToStop)
                     {
