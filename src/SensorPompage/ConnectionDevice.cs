@@ -190,7 +190,7 @@ namespace SensorPompage
             }
         }
 
-        public virtual void SetParam(int ParamCope, int ParamValue)
+        public virtual void SetParam(int ParamCode, int ParamValue)
         {
 
         }
@@ -289,9 +289,9 @@ namespace SensorPompage
         /// <summary>
         /// Only the parity code is handled; other codes are ignored.
         /// </summary>
-        public override void SetParam(int ParamCope, int ParamValue)
+        public override void SetParam(int ParamCode, int ParamValue)
         {
-            if (ParamCope == (int)(Param.COMPortParity))
+            if (ParamCode == (int)(Param.COMPortParity))
                 CComPort.Parity = (Parity)(ParamValue);
         }
 

@@ -36,7 +36,7 @@ namespace SensorPompage.Tests
                 adapter.DiscardInBuffer();
                 Assert.Equal(-1, adapter.Read(new byte[1], 0, 1));
                 Assert.Equal(new ushort[] { 100 }, ModbusSerialMaster.CreateRtu(adapter).ReadHoldingRegisters(1, 0, 1));
-                Assert.Equal(0, SerialPortAdapter.timeOutExceprionCount);
+                Assert.Equal(0, SerialPortAdapter.timeOutExceptionCount);
             }
         }
 

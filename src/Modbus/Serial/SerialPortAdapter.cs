@@ -10,7 +10,7 @@ namespace Modbus.Serial
     public class SerialPortAdapter : IStreamResource
     {
         public int gopStop = 0;
-        public static int timeOutExceprionCount = 0;
+        public static int timeOutExceptionCount = 0;
         public static int timeOutExceptionsQuantityToStop = 6;
         
         private const string NewLine = "\r\n";
@@ -21,7 +21,7 @@ namespace Modbus.Serial
             _serialPort = serialPort;
             // Each new connection counts its timeouts anew; a count left from a stopped one
             // would hold back its writes and reads.
-            timeOutExceprionCount = 0;
+            timeOutExceptionCount = 0;
             _serialPort.NewLine = NewLine;
             // These are 30 ms timeouts, so a silent device is counted quickly.
             _serialPort.WriteTimeout = 30;
@@ -76,19 +76,19 @@ namespace Modbus.Serial
                 try
                 {
                     bytesRead = _serialPort.Read(buffer, offset, count);
-                    timeOutExceprionCount = 0;
+                    timeOutExceptionCount = 0;
                 }
                 catch (TimeoutException e)
                 {
                     PompageLogger
                         .log
                         .Write(LogEventLevel.Warning, e.Message, DateTime.Now);
-                    timeOutExceprionCount++;
-                    gopStop = timeOutExceprionCount;
+                    timeOutExceptionCount++;
+                    gopStop = timeOutExceptionCount;
                     
                     // The stop runs once, on the sixth consecutive timeout. Reads still
                     // proceed while gopStop is at most 6.
-                    if (timeOutExceprionCount == timeOutExceptionsQuantityToStop)
+                    if (timeOutExceptionCount == timeOutExceptionsQuantityToStop)
                     {
                         // The stop flags are set before the modal box, which blocks this thread
                         // until OK is pressed.
@@ -125,7 +125,7 @@ namespace Modbus.Serial
             }
             else
             {
-                timeOutExceprionCount = 0;
+                timeOutExceptionCount = 0;
                 return -255;
             }
             
@@ -138,7 +138,7 @@ namespace Modbus.Serial
             try
             {
                 // Останавливаем acquiring если подключение не отвечает
-                if (timeOutExceprionCount != timeOutExceptionsQuantityToStop)
+                if (timeOutExceptionCount != timeOutExceptionsQuantityToStop)
                 {
                     _serialPort.Write(buffer, offset, count);
                 }
