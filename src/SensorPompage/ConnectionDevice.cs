@@ -136,7 +136,7 @@ namespace SensorPompage
         /// </summary>
         public void CheckEcho()
         {  
-            byte Elem = (byte)0;
+            byte Elem = 0;
             int i;
             int j = 0;
             if (bCheckEcho == 0)
@@ -145,7 +145,7 @@ namespace SensorPompage
 
                 byte[] BCommand = new byte[3];
                 for (int q = 0; q < 3; q++)
-                    BCommand[q] = (byte)0xFF;
+                    BCommand[q] = 0xFF;
                 // The pause lets the link settle before the probe is written.
                 Thread.Sleep(100);
                 WriteString(BCommand,3);
@@ -175,7 +175,7 @@ namespace SensorPompage
                         // With fewer than three bytes back, echo is still assumed when the last
                         // byte read was 0xFF. With no byte read at all, Elem keeps its initial 0,
                         // so echo is off.
-                        if (Elem == (byte)0xFF)
+                        if (Elem == 0xFF)
                             bEcho = 1;
                         else
                             bEcho = 0;
@@ -291,8 +291,8 @@ namespace SensorPompage
         /// </summary>
         public override void SetParam(int ParamCode, int ParamValue)
         {
-            if (ParamCode == (int)(Param.COMPortParity))
-                CComPort.Parity = (Parity)(ParamValue);
+            if (ParamCode == (int)Param.COMPortParity)
+                CComPort.Parity = (Parity)ParamValue;
         }
 
 
@@ -486,7 +486,7 @@ namespace SensorPompage
 
                 try
                 {
-                    MyClient.Connect(cConnParam.IPAddr, Convert.ToInt32(cConnParam.IPPort));
+                    MyClient.Connect(cConnParam.IPAddr, cConnParam.IPPort);
                 }
                 catch
                 {

@@ -70,7 +70,7 @@ namespace SensorPompage
             if (ClassParam.BLog == 1)
                 Device.CLog = new ClassLog();
 
-            Protocols protocol = param.ProtType == ProtocolType.ModBus ? new ModBusProtocol() : (Protocols)new SimpleProtocol();
+            Protocols protocol = param.ProtType == ProtocolType.ModBus ? new ModBusProtocol() : new SimpleProtocol();
             protocol.CDevice = Device;
             return protocol;
         }

@@ -280,13 +280,13 @@ namespace SensorPompage
     private UInt16 FCrcModbus(byte c, UInt16 crc)
       {
       // Вычислить контрольную сумму для последовательной шины
-      crc ^= (UInt16)c;
+      crc ^= c;
      
       // Reflected CRC-16 with polynomial 0xA001, processed bit by bit, least significant bit
       // first.
       for (int i = 0; i <= 7; i++)
       {
-        if (((UInt16)crc & 1) == 1)
+        if ((crc & 1) == 1)
         {
           crc >>= 1;
           crc ^= 0xA001;

@@ -94,7 +94,7 @@ namespace Modbus.Serial
                         // until OK is pressed.
                         mainForm.bStart = 1;
                         mainForm.cData.bStopProc = 1;
-                        MessageBox.Show($"Первышено время отклика для точки.",
+                        MessageBox.Show("Первышено время отклика для точки.",
                                     "Считывание данных прервано!", 
                                     MessageBoxButtons.OK, 
                                     MessageBoxIcon.Hand);
@@ -149,7 +149,7 @@ namespace Modbus.Serial
 
                 PompageLogger
                     .log
-                    .Write(LogEventLevel.Information, $"что-то пошло не так на 81 строке SerialModbus.Write", DateTime.Now);
+                    .Write(LogEventLevel.Information, "что-то пошло не так на 81 строке SerialModbus.Write", DateTime.Now);
             }
         }
 
