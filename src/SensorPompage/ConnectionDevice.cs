@@ -148,7 +148,7 @@ namespace SensorPompage
                     BCommand[q] = 0xFF;
                 // The pause lets the link settle before the probe is written.
                 Thread.Sleep(100);
-                WriteString(BCommand,3);
+                WriteString(BCommand, BCommand.Length);
 
                 i = 0;
                 try
@@ -228,7 +228,7 @@ namespace SensorPompage
                 {
                     CComPort.Open();
                 }
-                catch (Exception error)
+                catch (Exception)
                 {
                     return (-1);
                 }
@@ -275,7 +275,6 @@ namespace SensorPompage
                 }
             }
 
-            string str = CComPort.PortName;
             PortName = cConnParam.ComPort;
             CComPort.PortName = cConnParam.ComPort;
             CComPort.BaudRate = cConnParam.BaudRate;
@@ -306,7 +305,6 @@ namespace SensorPompage
         {
             CComPort.Write(pBuff, 0, nCount);
             int i,j;
-            int k = nCount;
             if (bEcho == 1)
             {
                 WaitByte(50);
@@ -316,10 +314,10 @@ namespace SensorPompage
                     j = CComPort.BytesToRead;
                     Thread.Sleep(10);
                     i++;
-                } while (j < k && i <= 1000);
+                } while (j < nCount && i <= 1000);
                 // Each ReadByte waits up to about 300 ms and throws if nothing comes. A short echo
                 // therefore ends the write with an exception.
-                for (int q = 0; q < k; q++)
+                for (int q = 0; q < nCount; q++)
                 {
                     ReadByte();
                 }
@@ -337,7 +335,6 @@ namespace SensorPompage
         {
             CComPort.Write(pBuff, 0, pBuff.Length);
             int i, j;
-            int k = pBuff.Length;
             if (bEcho == 1)
             {
                 WaitByte(50);
@@ -347,8 +344,8 @@ namespace SensorPompage
                     j = CComPort.BytesToRead;
                     Thread.Sleep(30);
                     i++;
-                } while (j < k && i <= 1000);
-                for (int q = 0; q < k; q++)
+                } while (j < pBuff.Length && i <= 1000);
+                for (int q = 0; q < pBuff.Length; q++)
                 {
                     ReadByte();
                 }
@@ -368,11 +365,9 @@ namespace SensorPompage
         /// </summary>
         public ushort[] ModbusConnection(byte slaveId, ushort startAddress, ushort numberOfPoints)
         {
-            ushort[] input1;
             try
             {
-                input1 = master.ReadHoldingRegisters(slaveId, startAddress, numberOfPoints);
-                return input1;
+                return master.ReadHoldingRegisters(slaveId, startAddress, numberOfPoints);
             }
             catch (TimeoutException te)
             {
@@ -470,11 +465,7 @@ namespace SensorPompage
         /// </summary>
         public override int OpenDevice()
         {
-            int check = 0;
-            if ((MyClient != null) && (MyClient.Connected))
-                check = 1;
-
-            if (check == 0)
+            if (MyClient == null || !MyClient.Connected)
             {
                 fSetStatus("save");
 
@@ -549,12 +540,10 @@ namespace SensorPompage
         /// </summary>
         public override int WriteString(byte[] pBuff, int nCount)
         {
-            int i, j;
+            int i;
             int k = 0;
 
             nStream.Write(pBuff, 0, nCount);
-
-            int q = nCount;
 
             if (bEcho == 1)
             {
@@ -574,7 +563,7 @@ namespace SensorPompage
                         Thread.Sleep(20);
                         i++;
                     }
-                } while (k < q && i <= 50);
+                } while (k < nCount && i <= 50);
             }
 
             if (CLog != null)
@@ -586,9 +575,8 @@ namespace SensorPompage
         {
             nStream.Write(pBuff, 0, pBuff.Length);
 
-            int i, j;
+            int i;
             int k = 0;
-            int q = pBuff.Length;
 
             if (bEcho == 1)
             {
@@ -606,7 +594,7 @@ namespace SensorPompage
                             Thread.Sleep(20);
                             i++;
                         }
-                    } while (k < q && i <= 50);
+                    } while (k < pBuff.Length && i <= 50);
             }
 
             if (CLog != null)
@@ -693,7 +681,6 @@ namespace SensorPompage
         /// </summary>
         public override void PurgeIn()
         {
-            byte[] BRead = new byte[1000];
             InBuffer.reset();
         }
     }
