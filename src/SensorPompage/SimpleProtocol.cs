@@ -34,17 +34,7 @@ namespace SensorPompage
 
     private int SendReq(ProtocolExchangingData pReq)
     {
-      int i;
-      byte b;
-
-      ProtocolExchangingData NewReq = new ProtocolExchangingData(pReq.RFunc);
-      for (i = 0; i < pReq.CountReq; i++)
-        {
-          b = pReq.Request[i];
-          NewReq.AddReq(new byte[] {b});
-        }
-        
-        if (CDevice.WriteString(NewReq.Request, NewReq.CountReq) == -1)
+        if (CDevice.WriteString(pReq.Request, pReq.CountReq) == -1)
                 return -1;
             
             return 0;
@@ -66,7 +56,6 @@ namespace SensorPompage
 
     private int GetResp(ProtocolExchangingData pReq)
     {
-      int res = 0;
       CDevice.bProc = 0; 
       
       byte Len, b;
@@ -80,7 +69,7 @@ namespace SensorPompage
          pReq.AddRes(new byte[] { b });
        }
 
-       return res;
+       return 0;
     }
     }
 }
