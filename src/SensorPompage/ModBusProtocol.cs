@@ -148,16 +148,8 @@ namespace SensorPompage
                     b6 = GetByte();
                     oldcrc = FCrcModbus(b6, oldcrc);
 
-                    if (pReq.RFunc != 0x1F)
-                    {
-                        pReq.AddRes(new byte[] { b5 });
-                        pReq.AddRes(new byte[] { b6 });
-                    }
-                    else
-                    {
-                        pReq.AddRes(new byte[] { b5 });
-                        pReq.AddRes(new byte[] { b6 });
-                    }
+                    pReq.AddRes(new byte[] { b5 });
+                    pReq.AddRes(new byte[] { b6 });
                 }
                 if (b4 % 2 == 1)
                 {
